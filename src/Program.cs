@@ -1,0 +1,39 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+
+namespace VeldaRio
+{
+    internal static class Program
+    {
+        [DllImport("user32.dll")]
+        private static extern bool SetProcessDpiAwarenessContext(int dpiAwarenessContext);
+
+        private static class DpiAwarenessContext
+        {
+            public const int PerMonitorAwareV2 = -4;
+        }
+
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            
+            // 设置高DPI支持
+            if (Environment.OSVersion.Version.Major >= 6) // Windows Vista 及以上
+            {
+                SetProcessDpiAwarenessContext(DpiAwarenessContext.PerMonitorAwareV2);
+            }
+            
+            try
+            {
+                Application.Run(new MainForm());
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Application startup failed:\n{ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+    }
+}
