@@ -21,7 +21,7 @@ namespace VeldaRio
             Application.SetCompatibleTextRenderingDefault(false);
             
             // 设置高DPI支持
-            if (Environment.OSVersion.Version.Major >= 6) // Windows Vista 及以上
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) // 仅限 Windows
             {
                 SetProcessDpiAwarenessContext(DpiAwarenessContext.PerMonitorAwareV2);
             }

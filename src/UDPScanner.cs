@@ -489,12 +489,6 @@ namespace VeldaRio
         }
     }
     
-    public enum Language
-    {
-        Chinese,
-        English
-    }
-    
     /// <summary>
     /// 扫描状态枚举
     /// </summary>
