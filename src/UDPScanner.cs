@@ -130,14 +130,16 @@ namespace VeldaRio
             // window, e.g. 10000 ms gives about ten seconds of listening.
             var endTime = DateTime.Now.AddMilliseconds(config.Timeout);
             var lastProgressUpdate = DateTime.Now;
+            Task<UdpReceiveResult>? pendingReceive = null;
             
             while (DateTime.Now < endTime)
             {
                 try
                 {
-                    // The pending receive is not cancelled when the delay wins; it stays
-                    // outstanding until a packet arrives or StopScan closes the socket.
-                    var receiveTask = _udpClient.ReceiveAsync();
+                    // When the delay wins, the pending receive is kept and awaited again on the next
+                    // pass, so a late answer does not go to a receive that nothing awaits.
+                    var receiveTask = pendingReceive ?? _udpClient.ReceiveAsync();
+                    pendingReceive = null;
                     var delayTask = Task.Delay(500);
                     
                     if (await Task.WhenAny(receiveTask, delayTask) == receiveTask)
@@ -161,6 +163,7 @@ namespace VeldaRio
                     }
                     else
                     {
+                        pendingReceive = receiveTask;
                         // 更新进度
                         if (DateTime.Now - lastProgressUpdate > TimeSpan.FromSeconds(2))
                         {
