@@ -395,7 +395,10 @@ public class MainForm : Form
         _devicesListView.Items.Clear();
         _devices.Clear();
         
-        await _scanner.StartScanAsync(config);
+        // A scan that fails before it listens (an address that cannot be bound) raises no
+        // ScanCompleted, so the button is reset here.
+        if (!await _scanner.StartScanAsync(config))
+            OnScanCompleted(_scanner, EventArgs.Empty);
     }
     
     private void ClearButton_Click(object? sender, EventArgs e)

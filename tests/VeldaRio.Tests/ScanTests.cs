@@ -70,4 +70,38 @@ public class ScanTests
         Assert.Equal(new byte[] { 0, 0x1A, 0x2B, 0x3C, 0x4D, 0x02 }, packet.MAC0);
         Assert.Single(errors);
     }
+
+    [Fact]
+    public void WindowCanScanAgainAfterAScanThatCouldNotBind()
+    {
+        var before = Localization.CurrentLanguage;
+        Localization.SetLanguage(Language.English);
+        using var form = new MainForm();
+        try
+        {
+            form.Show();
+            var scanButton = form.Controls.OfType<Button>().First();
+            // An address of no interface here: the scanner cannot bind to it.
+            form.Controls.OfType<GroupBox>().Single().Controls.OfType<ComboBox>().Single().Text = "192.0.2.1";
+
+            // Mono posts to the thread of the first window the process made, which need not be this
+            // test's: without a context, the click's continuation comes back through Invoke instead.
+            SynchronizationContext.SetSynchronizationContext(null);
+            scanButton.PerformClick();
+            var deadline = DateTime.Now.AddSeconds(5);
+            while (scanButton.Text != "Start Scan" && DateTime.Now < deadline)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal("Start Scan", scanButton.Text);
+            Assert.StartsWith("Scan failed: ", form.Controls.OfType<Label>().Single().Text);
+        }
+        finally
+        {
+            form.Close();
+            Localization.SetLanguage(before);
+        }
+    }
 }
