@@ -7,34 +7,22 @@ namespace VeldaRio.Tests;
 public class LanguageTests
 {
     [Fact]
-    public void LanguageButtonSwitchesTheWindowsCaptions()
+    public void LanguageButtonSwitchesTheWindowsCaptions() => Window.InEnglish(form =>
     {
-        var before = Localization.CurrentLanguage;
-        Localization.SetLanguage(Language.English);
-        using var form = new MainForm();
-        try
-        {
-            form.Show();
-            var group = form.Controls.OfType<GroupBox>().Single();
-            var buttons = form.Controls.OfType<Button>().ToList();
-            var list = form.Controls.OfType<ListView>().Single();
-            string[] Captions() => new[] { buttons[0].Text, group.Text, list.Columns[0].Text, list.Columns[4].Text, list.Columns[7].Text };
+        var group = form.Controls.OfType<GroupBox>().Single();
+        var buttons = form.Controls.OfType<Button>().ToList();
+        var list = form.Controls.OfType<ListView>().Single();
+        string[] Captions() => new[] { buttons[0].Text, group.Text, list.Columns[0].Text, list.Columns[4].Text, list.Columns[7].Text };
 
-            Assert.Equal(new[] { "Start Scan", "Scan Configuration", "Device ID", "Subnet Mask", "MAC Address 0" }, Captions());
-            Assert.Equal("VeldaRio v1.0.1", form.Text);
+        Assert.Equal(new[] { "Start Scan", "Scan Configuration", "Device ID", "Subnet Mask", "MAC Address 0" }, Captions());
+        Assert.Equal("VeldaRio v1.0.1", form.Text);
 
-            buttons[2].PerformClick();
+        buttons[2].PerformClick();
 
-            Assert.Equal(Language.Chinese, Localization.CurrentLanguage);
-            Assert.Equal(new[] { "开始扫描", "扫描配置", "设备ID", "子网掩码", "MAC地址0" }, Captions());
-            Assert.Equal("中文", buttons[2].Text);
-        }
-        finally
-        {
-            form.Close();
-            Localization.SetLanguage(before);
-        }
-    }
+        Assert.Equal(Language.Chinese, Localization.CurrentLanguage);
+        Assert.Equal(new[] { "开始扫描", "扫描配置", "设备ID", "子网掩码", "MAC地址0" }, Captions());
+        Assert.Equal("中文", buttons[2].Text);
+    });
 
     [Fact]
     public void LookupRules()

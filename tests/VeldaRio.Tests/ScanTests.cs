@@ -72,36 +72,24 @@ public class ScanTests
     }
 
     [Fact]
-    public void WindowCanScanAgainAfterAScanThatCouldNotBind()
+    public void WindowCanScanAgainAfterAScanThatCouldNotBind() => Window.InEnglish(form =>
     {
-        var before = Localization.CurrentLanguage;
-        Localization.SetLanguage(Language.English);
-        using var form = new MainForm();
-        try
-        {
-            form.Show();
-            var scanButton = form.Controls.OfType<Button>().First();
-            // An address of no interface here: the scanner cannot bind to it.
-            form.Controls.OfType<GroupBox>().Single().Controls.OfType<ComboBox>().Single().Text = "192.0.2.1";
+        var scanButton = form.Controls.OfType<Button>().First();
+        // An address of no interface here: the scanner cannot bind to it.
+        form.Controls.OfType<GroupBox>().Single().Controls.OfType<ComboBox>().Single().Text = "192.0.2.1";
 
-            // Mono posts to the thread of the first window the process made, which need not be this
-            // test's: without a context, the click's continuation comes back through Invoke instead.
-            SynchronizationContext.SetSynchronizationContext(null);
-            scanButton.PerformClick();
-            var deadline = DateTime.Now.AddSeconds(5);
-            while (scanButton.Text != "Start Scan" && DateTime.Now < deadline)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-
-            Assert.Equal("Start Scan", scanButton.Text);
-            Assert.StartsWith("Scan failed: ", form.Controls.OfType<Label>().Single().Text);
-        }
-        finally
+        // Mono posts to the thread of the first window the process made, which need not be this
+        // test's: without a context, the click's continuation comes back through Invoke instead.
+        SynchronizationContext.SetSynchronizationContext(null);
+        scanButton.PerformClick();
+        var deadline = DateTime.Now.AddSeconds(5);
+        while (scanButton.Text != "Start Scan" && DateTime.Now < deadline)
         {
-            form.Close();
-            Localization.SetLanguage(before);
+            Application.DoEvents();
+            Thread.Sleep(20);
         }
-    }
+
+        Assert.Equal("Start Scan", scanButton.Text);
+        Assert.StartsWith("Scan failed: ", form.Controls.OfType<Label>().Single().Text);
+    });
 }
