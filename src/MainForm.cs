@@ -562,12 +562,20 @@ public class MainForm : Form
         if (_localIPComboBox?.Text != null)
         {
             var enteredIP = _localIPComboBox.Text;
-            if (IPAddress.TryParse(enteredIP, out var ip))
+            if (TryParseAddress(enteredIP, out var ip))
             {
                 _localIP = ip;
             }
         }
     }
+    
+    /// <summary>
+    /// IPAddress.TryParse also takes an IPv4 address with parts left out ("10.77.5" gives
+    /// 10.77.0.5), so an IPv4 address counts only with all four parts.
+    /// </summary>
+    private static bool TryParseAddress(string text, out IPAddress ip) =>
+        IPAddress.TryParse(text, out ip) &&
+        (ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || text.Split('.').Length == 4);
     
     private async void ConfigDevice_Click(object? sender, EventArgs e)
     {
@@ -668,24 +676,25 @@ public class MainForm : Form
     
     /// <summary>
     /// Rules: an empty field keeps the device's current value, a non-empty field must parse as an
-    /// IPv4 or IPv6 address. Only the form of the text is checked, not whether the mask or gateway
-    /// fit the subnet. Returns true only when the scanner reports the send succeeded.
+    /// IPv4 address with all four parts or an IPv6 address. Only the form of the text is checked,
+    /// not whether the mask or gateway fit the subnet. Returns true only when the scanner reports
+    /// the send succeeded.
     /// </summary>
     private async Task<bool> ValidateAndUpdateDevice(DeviceInfo device, string lanIP, string netmask, string gateway)
     {
-        if (!string.IsNullOrEmpty(lanIP) && !IPAddress.TryParse(lanIP, out _))
+        if (!string.IsNullOrEmpty(lanIP) && !TryParseAddress(lanIP, out _))
         {
             MessageBox.Show(Localization.GetString("InvalidLANIP"), Localization.GetString("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
         }
         
-        if (!string.IsNullOrEmpty(netmask) && !IPAddress.TryParse(netmask, out _))
+        if (!string.IsNullOrEmpty(netmask) && !TryParseAddress(netmask, out _))
         {
             MessageBox.Show(Localization.GetString("InvalidNetmask"), Localization.GetString("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
         }
         
-        if (!string.IsNullOrEmpty(gateway) && !IPAddress.TryParse(gateway, out _))
+        if (!string.IsNullOrEmpty(gateway) && !TryParseAddress(gateway, out _))
         {
             MessageBox.Show(Localization.GetString("InvalidGateway"), Localization.GetString("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Xunit;
 
 namespace VeldaRio.Tests;
@@ -70,6 +71,25 @@ public class ScanTests
         Assert.Equal(new byte[] { 0, 0x1A, 0x2B, 0x3C, 0x4D, 0x02 }, packet.MAC0);
         Assert.Single(errors);
     }
+
+    [Fact]
+    public void ConfigRefusesAnAddressWithAPartLeftOut() => Window.InEnglish(form =>
+    {
+        var device = new DeviceInfo { DeviceId = 1002, LANIP = IPAddress.Parse("10.77.0.3"), SourceIP = IPAddress.Loopback };
+        // Closes the "Invalid LAN IP" message box that the refusal shows.
+        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        closer.Tick += (_, _) => { foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) box.Close(); };
+        closer.Start();
+        SynchronizationContext.SetSynchronizationContext(null);
+
+        var validate = typeof(MainForm).GetMethod("ValidateAndUpdateDevice", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var sent = (Task<bool>)validate.Invoke(form, new object[] { device, "10.77.5", "", "" })!;
+        for (var deadline = DateTime.Now.AddSeconds(5); !sent.IsCompleted && DateTime.Now < deadline; Thread.Sleep(20))
+            Application.DoEvents();
+
+        Assert.False(sent.Result);
+        Assert.Equal(IPAddress.Parse("10.77.0.3"), device.LANIP);
+    });
 
     [Fact]
     public void WindowCanScanAgainAfterAScanThatCouldNotBind() => Window.InEnglish(form =>
