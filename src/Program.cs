@@ -7,7 +7,7 @@ namespace VeldaRio
     internal static class Program
     {
         [DllImport("user32.dll")]
-        private static extern bool SetProcessDpiAwarenessContext(int dpiAwarenessContext);
+        private static extern bool SetProcessDpiAwarenessContext(IntPtr dpiAwarenessContext);
 
         private static class DpiAwarenessContext
         {
@@ -23,7 +23,15 @@ namespace VeldaRio
             // 设置高DPI支持
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) // 仅限 Windows
             {
-                SetProcessDpiAwarenessContext(DpiAwarenessContext.PerMonitorAwareV2);
+                // The context is a handle, so it is passed pointer-sized. Windows before 10 version
+                // 1703 has no such entry point; the program then starts without it.
+                try
+                {
+                    SetProcessDpiAwarenessContext(new IntPtr(DpiAwarenessContext.PerMonitorAwareV2));
+                }
+                catch (EntryPointNotFoundException)
+                {
+                }
             }
             
             try
