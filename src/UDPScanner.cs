@@ -116,7 +116,7 @@ namespace VeldaRio
             };
             
             var bytes = query.ToBytes();
-            var endpoint = new IPEndPoint(IPAddress.Broadcast, config.TargetPort);
+            var endpoint = new IPEndPoint(config.BroadcastIP, config.TargetPort);
             
             await _udpClient.SendAsync(bytes, bytes.Length, endpoint);
         }
