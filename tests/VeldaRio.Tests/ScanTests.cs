@@ -84,8 +84,7 @@ public class ScanTests
 
         var validate = typeof(MainForm).GetMethod("ValidateAndUpdateDevice", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var sent = (Task<bool>)validate.Invoke(form, new object[] { device, "10.77.5", "", "" })!;
-        for (var deadline = DateTime.Now.AddSeconds(5); !sent.IsCompleted && DateTime.Now < deadline; Thread.Sleep(20))
-            Application.DoEvents();
+        Window.PumpUntil(() => sent.IsCompleted);
 
         Assert.False(sent.Result);
         Assert.Equal(IPAddress.Parse("10.77.0.3"), device.LANIP);
@@ -102,12 +101,7 @@ public class ScanTests
         // test's: without a context, the click's continuation comes back through Invoke instead.
         SynchronizationContext.SetSynchronizationContext(null);
         scanButton.PerformClick();
-        var deadline = DateTime.Now.AddSeconds(5);
-        while (scanButton.Text != "Start Scan" && DateTime.Now < deadline)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        Window.PumpUntil(() => scanButton.Text == "Start Scan");
 
         Assert.Equal("Start Scan", scanButton.Text);
         Assert.StartsWith("Scan failed: ", form.Controls.OfType<Label>().Single().Text);

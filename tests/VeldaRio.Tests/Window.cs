@@ -19,4 +19,11 @@ internal static class Window
             Localization.SetLanguage(before);
         }
     }
+
+    /// <summary>Runs the window's messages until done holds or five seconds pass.</summary>
+    public static void PumpUntil(Func<bool> done)
+    {
+        for (var deadline = DateTime.Now.AddSeconds(5); !done() && DateTime.Now < deadline; Thread.Sleep(20))
+            Application.DoEvents();
+    }
 }
