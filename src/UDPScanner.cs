@@ -99,7 +99,7 @@ namespace VeldaRio
             // answer with type 101, which is what ParseDeviceResponse accepts.
             var query = new BoxBroadcast
             {
-                PacketType = 100u,
+                PacketType = BoxBroadcast.FindDevice,
                 DeviceId = 0,
                 DeviceType = 0,
                 IP0 = 0,
@@ -200,7 +200,7 @@ namespace VeldaRio
                 if (buffer.Length < 56) return null;
                 
                 var deviceInfo = BoxBroadcast.FromBytes(buffer);
-                if (deviceInfo.PacketType == 101u)
+                if (deviceInfo.PacketType == BoxBroadcast.FindDeviceRespond)
                 {
                     // Convert to DeviceInfo with IP address and port from remote endpoint
                     return DeviceInfo.FromBoxBroadcast(deviceInfo, remoteEndPoint.Address, remoteEndPoint.Port);
@@ -308,7 +308,7 @@ namespace VeldaRio
             }
 
             // Priority 4: Global broadcast (last resort)
-            var globalBroadcast = IPAddress.Parse("255.255.255.255");
+            var globalBroadcast = IPAddress.Broadcast;
             if (!addresses.Contains(globalBroadcast))
             {
                 addresses.Add(globalBroadcast);
@@ -369,7 +369,7 @@ namespace VeldaRio
         {
             var packet = new BoxBroadcast
             {
-                PacketType = 102u,
+                PacketType = BoxBroadcast.ChangeDevice,
                 DeviceId = config.DeviceId,
                 DeviceType = config.DeviceType,
                 IP0 = IPAddressToUInt(config.CurrentLANIP),  // Current device IP
