@@ -42,9 +42,7 @@ public class MainForm : Form
     // 常量定义
     private const int LOCAL_PORT = 34462;
     /// <summary>
-    /// Discovery broadcasts and configuration packets both go to this port; ValidateAndUpdateDevice
-    /// repeats 34462 as a literal, so changing it here alone leaves the config target on the old
-    /// port.
+    /// Discovery broadcasts and configuration packets both go to this port.
     /// </summary>
     private const int TARGET_PORT = 34462;
     private const string BROADCAST_ADDRESS = "255.255.255.255";
@@ -714,7 +712,7 @@ public class MainForm : Form
                 RtspPort = device.RtspPort,
                 MAC0 = device.MAC0,
                 TargetIP = device.SourceIP ?? IPAddress.Parse(BROADCAST_ADDRESS),
-                TargetPort = 34462,
+                TargetPort = TARGET_PORT,
                 CurrentLANIP = device.LANIP,
                 CurrentNetmask = device.Netmask,
                 CurrentGateway = device.Gateway
