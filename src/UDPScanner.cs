@@ -199,11 +199,11 @@ namespace VeldaRio
             {
                 if (buffer.Length < 56) return null;
                 
-                var deviceInfo = BoxBroadcast.FromBytes(buffer);
-                if (deviceInfo.PacketType == BoxBroadcast.FindDeviceRespond)
+                var packet = BoxBroadcast.FromBytes(buffer);
+                if (packet.PacketType == BoxBroadcast.FindDeviceRespond)
                 {
                     // Convert to DeviceInfo with IP address and port from remote endpoint
-                    return DeviceInfo.FromBoxBroadcast(deviceInfo, remoteEndPoint.Address, remoteEndPoint.Port);
+                    return DeviceInfo.FromBoxBroadcast(packet, remoteEndPoint.Address, remoteEndPoint.Port);
                 }
             }
             catch (Exception ex)
@@ -296,13 +296,13 @@ namespace VeldaRio
             // Priority 3: If config LAN IP differs from current device network, try the broadcast address of the new network
             if (config.LANIP != null && config.CurrentLANIP != null)
             {
-                // Check if config.LANIP is in a different network than currentDevice
+                // Check if config.LANIP is in a different network than config.CurrentLANIP
                 if (!IsSameNetwork(config.LANIP, config.CurrentLANIP))
                 {
-                    var currentNetworkBroadcast = GetBroadcastAddress(config.LANIP);
-                    if (currentNetworkBroadcast != null && !addresses.Contains(currentNetworkBroadcast))
+                    var newNetworkBroadcast = GetBroadcastAddress(config.LANIP);
+                    if (newNetworkBroadcast != null && !addresses.Contains(newNetworkBroadcast))
                     {
-                        addresses.Add(currentNetworkBroadcast);
+                        addresses.Add(newNetworkBroadcast);
                     }
                 }
             }
